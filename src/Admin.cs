@@ -168,7 +168,7 @@ namespace RiftConduit
                     WindowsSupport.VerifyManagedService();
                     // Refuses to run while saved state shows an unfinished phase or the service is
                     // not stopped.
-                    if (state.Phase != 0 || state.Installing || WindowsSupport.Status(Core.ServiceName).CurrentState != ServiceControllerStatus.Stopped)
+                    if (state.Phase != 0 || state.Installing || WindowsSupport.Status(Core.ServiceName).CurrentState != 0x00000001)
                         throw new InvalidOperationException("Use Turn Off in RiftConduit to finish recovery before running Setup again.");
                 }
                 return ExecutePrerequisiteInstall(alreadyPresent, delegate() {

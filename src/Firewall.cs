@@ -35,7 +35,7 @@ namespace RiftConduit
             if (value != null && Marshal.IsComObject(value)) Marshal.ReleaseComObject(value);
         }
 
-        private static void WithRules(Action<object> action)
+        internal static void WithRules(Action<object> action)
         {
             object policy = NewCom("HNetCfg.FwPolicy2");
             object rules = null;
@@ -52,7 +52,7 @@ namespace RiftConduit
             }
         }
 
-        private static void EachRule(object rules, Action<object> action)
+        internal static void EachRule(object rules, Action<object> action)
         {
             foreach (object item in (IEnumerable)rules)
             {
@@ -62,7 +62,7 @@ namespace RiftConduit
             }
         }
 
-        private static RuleView Read(object rule)
+        internal static RuleView Read(object rule)
         {
             int protocol = (int)rule.GetType().InvokeMember("Protocol", BindingFlags.GetProperty, null, rule, null);
             return new RuleView

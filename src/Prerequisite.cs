@@ -472,6 +472,29 @@ namespace RiftConduit
         };
     }
 
+    /// <summary>
+    /// One bundled pair of OpenSSH packages and the Windows builds it was made for.
+    /// </summary>
+    internal sealed class OfflineOpenSSHProfile
+    {
+        internal readonly string Id;
+        internal readonly int[] Builds;
+        internal readonly bool IsServer;
+        internal readonly string ServerCabSha256;
+        internal readonly string ClientCabSha256;
+        internal readonly string PackageVersion;
+
+        internal OfflineOpenSSHProfile(string id, int[] builds, bool isServer, string serverCabSha256,
+            string clientCabSha256, string packageVersion) {
+            Id = id;
+            Builds = builds;
+            IsServer = isServer;
+            ServerCabSha256 = serverCabSha256;
+            ClientCabSha256 = clientCabSha256;
+            PackageVersion = packageVersion;
+        }
+    }
+
     internal sealed class OpenSshRestart
     {
         internal string BootToken;

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace RiftConduit
+{
+    /// <summary>
+    /// Installs the missing Microsoft OpenSSH capabilities from the bundled packages for Setup.
+    /// </summary>
+    internal static class Installer
+    {
+        internal static void EnsureOpenSSH(State state, Action<string> report)
+        {
+            bool installServer = !File.Exists(WindowsSupport.SystemFile("OpenSSH\\sshd.exe"));
+            bool installClient = !File.Exists(WindowsSupport.SystemFile("OpenSSH\\ssh-keygen.exe"));
+            // Recorded before anything changes, so recovery knows which sshd service and which
+            // firewall rules were there before the install.
+            state.Phase = 1;
+            state.Installing = true;
+            state.HadDefaultService = WindowsSupport.ServiceExists("sshd");
+            state.FirewallNames = Firewall.Names();
+            WindowsSupport.SaveState(state);
+            string log = Path.Combine(WindowsSupport.DataDir, "openssh-install.log");
+            bool restart = false;
+            using (OfflineOpenSSH.PreparedSource source = OfflineOpenSSH.PrepareSource(installServer, report))
+            {
+                foreach (string[] command in OfflineOpenSSH.BuildDismArguments(source.SourceDirectory, log, installClient, installServer))
+                {
+                    ProcessResult result = WindowsSupport.Run(WindowsSupport.SystemFile("dism.exe"), command, 0, report, "Installing bundled Microsoft OpenSSH (" + command[2].Substring("/CapabilityName:".Length) + ")...", true);
+                    // 3010: installed, but Windows must restart before it is complete.
+                    if (result.Code == 3010) restart = true;
+                    else if (result.Code != 0)
+                        throw new IOException("DISM could not install Microsoft OpenSSH (code " + result.Code + "). See " + Path.GetFileName(log) + " in " + WindowsSupport.DataDir + ".");
+                }
+            }
+            if (restart)
+            {
+                OpenSshRestart.Record(state);
+                throw new RestartRequiredException("Windows must restart to finish installing Microsoft OpenSSH. Restart Windows, then open RiftConduit.");
+            }
+            StopNewDefault(state);
+            Firewall.RemoveInstallRules(state, message => WindowsSupport.Say(report, message));
+            OfflineOpenSSH.VerifyInstalled();
+        }
+
+        /// <summary>
+        /// Stops an sshd service that the recorded install created and leaves it on demand start,
+        /// since Turn On refuses an sshd that runs or starts automatically.
+        /// </summary>
+        internal static void StopNewDefault(State state)
+        {
+            if (!state.Installing || state.HadDefaultService || !WindowsSupport.ServiceExists("sshd")) return;
+            WindowsSupport.StopService("sshd");
+            WindowsSupport.SetDemandStart("sshd");
+        }
+    }
+
+    /// <summary>
+    /// Removes the firewall rules of the previous build's group.
+    /// </summary>
+    internal static class LegacyCleanup
+    {
+        internal const string Group = "ZENRITROSecureDrive";
+
+        internal static void Remove(Action<string> report)
+        {
+            Firewall.WithRules(rules =>
+            {
+                var all = new List<RuleView>();
+                Firewall.EachRule(rules, r => all.Add(Firewall.Read(r)));
+                foreach (RuleView rule in all.Where(r => r.Group == Group))
+                {
+                    // Removing by name would take every rule with that name, so a shared name is
+                    // left alone.
+                    if (all.Count(r => r.Name == rule.Name) != 1)
+                        throw new InvalidOperationException("Duplicate previous-build rules were left unchanged: " + rule.Name);
+                    ((dynamic)rules).Remove(rule.Name);
+                    if (report != null) report("Removed previous-build rule: " + rule.Name);
+                }
+            });
+        }
+    }
+}
