@@ -117,7 +117,7 @@ namespace RiftConduit
         internal BrandCard()
         {
             BackColor = Theme.Card;
-            Padding = new Padding(16);
+            Padding = new Padding(12);
             Margin = Padding.Empty;
             DoubleBuffered = true;
             ResizeRedraw = true;
