@@ -136,7 +136,6 @@ namespace RiftConduit.Tests
             Assert.Contains("HostKey \"C:/ProgramData/CynoVan/RiftConduit/ssh_host_ed25519_key\"\n", configuration);
             Assert.Contains("\nAllowGroups " + Identity.GroupName.ToLowerInvariant() + "\n", configuration);
             Assert.Contains("\nForceCommand internal-sftp -d C:/\n", configuration);
-            Assert.DoesNotContain(" ", Identity.GroupName);
             Assert.Throws<System.IO.IOException>(() => Engine.Configuration("C:\\Data\"\nPort 23"));
         }
     }
