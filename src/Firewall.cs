@@ -35,7 +35,7 @@ namespace RiftConduit
             if (value != null && Marshal.IsComObject(value)) Marshal.ReleaseComObject(value);
         }
 
-        internal static void WithRules(Action<object> action)
+        private static void WithRules(Action<object> action)
         {
             object policy = NewCom("HNetCfg.FwPolicy2");
             object rules = null;
@@ -52,7 +52,7 @@ namespace RiftConduit
             }
         }
 
-        internal static void EachRule(object rules, Action<object> action)
+        private static void EachRule(object rules, Action<object> action)
         {
             foreach (object item in (IEnumerable)rules)
             {
@@ -62,7 +62,7 @@ namespace RiftConduit
             }
         }
 
-        internal static RuleView Read(object rule)
+        private static RuleView Read(object rule)
         {
             int protocol = (int)rule.GetType().InvokeMember("Protocol", BindingFlags.GetProperty, null, rule, null);
             return new RuleView
@@ -334,25 +334,35 @@ namespace RiftConduit
                 (Any(rule.Service) || rule.Service == "sshd");
         }
 
-        internal static void RemoveInstallRules(State state, Action<string> report)
+        /// <summary>
+        /// Removes each rule that match selects. The prefixes start the error for a shared name and
+        /// each removal's report.
+        /// </summary>
+        internal static void RemoveMatching(Func<RuleView, bool> match, string duplicate, string removed, Action<string> report)
         {
-            if (!state.Installing) return;
             WithRules(rules =>
             {
                 var all = new List<RuleView>();
                 EachRule(rules, r => all.Add(Read(r)));
                 // All rules are read into a list before removing any, so the COM collection is
                 // never changed while it is being enumerated.
-                foreach (RuleView rule in all.Where(r => IsInstallerAddition(r, state, WindowsSupport.SystemFile(@"OpenSSH\sshd.exe"))))
+                foreach (RuleView rule in all.Where(match))
                 {
                     // The count covers every rule with that name, not only the candidates, because
                     // removing by name would also take any other rule that shares it.
                     if (all.Count(r => r.Name == rule.Name) != 1)
-                        throw new InvalidOperationException("Duplicate OpenSSH rules were left unchanged: " + rule.Name);
+                        throw new InvalidOperationException(duplicate + rule.Name);
                     ((dynamic)rules).Remove(rule.Name);
-                    if (report != null) report("Removed installer-added TCP 22 rule recorded by this app: " + rule.Name);
+                    if (report != null) report(removed + rule.Name);
                 }
             });
+        }
+
+        internal static void RemoveInstallRules(State state, Action<string> report)
+        {
+            if (!state.Installing) return;
+            RemoveMatching(r => IsInstallerAddition(r, state, WindowsSupport.SystemFile(@"OpenSSH\sshd.exe")),
+                "Duplicate OpenSSH rules were left unchanged: ", "Removed installer-added TCP 22 rule recorded by this app: ", report);
         }
     }
 }

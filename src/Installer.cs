@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace RiftConduit
 {
@@ -65,20 +63,7 @@ namespace RiftConduit
 
         internal static void Remove(Action<string> report)
         {
-            Firewall.WithRules(rules =>
-            {
-                var all = new List<RuleView>();
-                Firewall.EachRule(rules, r => all.Add(Firewall.Read(r)));
-                foreach (RuleView rule in all.Where(r => r.Group == Group))
-                {
-                    // Removing by name would take every rule with that name, so a shared name is
-                    // left alone.
-                    if (all.Count(r => r.Name == rule.Name) != 1)
-                        throw new InvalidOperationException("Duplicate previous-build rules were left unchanged: " + rule.Name);
-                    ((dynamic)rules).Remove(rule.Name);
-                    if (report != null) report("Removed previous-build rule: " + rule.Name);
-                }
-            });
+            Firewall.RemoveMatching(r => r.Group == Group, "Duplicate previous-build rules were left unchanged: ", "Removed previous-build rule: ", report);
         }
     }
 }

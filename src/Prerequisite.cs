@@ -262,16 +262,10 @@ namespace RiftConduit
             // The random GUID name makes a collision unlikely; an existing path is refused rather
             // than adopted.
             if (Directory.Exists(path) || File.Exists(path)) throw new IOException("The private OpenSSH staging location already exists. Setup stopped.");
-            DirectorySecurity security = new DirectorySecurity();
-            security.SetOwner(WindowsSupport.AdminSid);
-            // Protection with no inherited rules leaves only the two explicit entries below, for
+            // Protection with no inherited rules leaves only the explicit entries for
             // Administrators and SYSTEM.
-            security.SetAccessRuleProtection(true, false);
-            foreach (SecurityIdentifier identity in new SecurityIdentifier[] { WindowsSupport.AdminSid, WindowsSupport.SystemSid }) {
-                security.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl,
-                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-            }
-            Directory.CreateDirectory(path, security);
+            Directory.CreateDirectory(path, WindowsSupport.PrivateSecurity(new DirectorySecurity(),
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit));
             return path;
         }
 

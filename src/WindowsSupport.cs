@@ -91,7 +91,7 @@ namespace RiftConduit
         /// Owner Administrators, inheritance removed, and full control for Administrators and
         /// SYSTEM only. Directory rules are inherited by the files and folders inside.
         /// </summary>
-        private static T Private<T>(T security, InheritanceFlags inheritance) where T : FileSystemSecurity
+        internal static T PrivateSecurity<T>(T security, InheritanceFlags inheritance) where T : FileSystemSecurity
         {
             security.SetOwner(AdminSid);
             security.SetAccessRuleProtection(true, false);
@@ -103,7 +103,7 @@ namespace RiftConduit
         internal static void EnsureDataDir()
         {
             RejectReparse(DataDir);
-            DirectorySecurity security = Private(new DirectorySecurity(), InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit);
+            DirectorySecurity security = PrivateSecurity(new DirectorySecurity(), InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit);
             if (Directory.Exists(DataDir)) Directory.SetAccessControl(DataDir, security);
             else Directory.CreateDirectory(DataDir, security);
         }
@@ -111,7 +111,7 @@ namespace RiftConduit
         internal static void ProtectFile(string path)
         {
             RejectReparse(path);
-            File.SetAccessControl(path, Private(new FileSecurity(), InheritanceFlags.None));
+            File.SetAccessControl(path, PrivateSecurity(new FileSecurity(), InheritanceFlags.None));
         }
 
         internal static void WriteText(string path, string text)
