@@ -13,9 +13,11 @@ namespace RiftConduit
             bool installServer = !File.Exists(WindowsSupport.SystemFile("OpenSSH\\sshd.exe"));
             bool installClient = !File.Exists(WindowsSupport.SystemFile("OpenSSH\\ssh-keygen.exe"));
             // Recorded before anything changes, so recovery knows which sshd service and which
-            // firewall rules were there before the install.
+            // firewall rules were there before the install. SaveState writes the current header, so
+            // a journal read in the older format is no longer legacy.
             state.Phase = 1;
             state.Installing = true;
+            state.Legacy = false;
             state.HadDefaultService = WindowsSupport.ServiceExists("sshd");
             state.FirewallNames = Firewall.Names();
             WindowsSupport.SaveState(state);
