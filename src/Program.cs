@@ -72,7 +72,7 @@ namespace RiftConduit
                         }
                         // Any other argument or extra arguments are rejected, so the main
                         // application starts only with none.
-                        if (args.Length != 0) throw new ArgumentException("Supported options: --cleanup, --install-prerequisites, --uninstall-cleanup.");
+                        if (args.Length != 0) throw new ArgumentException("Supported options: --cleanup, --install-prerequisites, --uninstall-cleanup, --prepare-upgrade.");
                         LicensedApplication.Run();
                     }
                     finally { single.ReleaseMutex(); }
