@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Security.AccessControl;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 

@@ -1,21 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using F = System.Windows.Forms.Form;
-using WinIp = System.Net.IPAddress;
 
 namespace RiftConduit
 {

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Text;
-using Microsoft.Win32;
 
 namespace RiftConduit {
 internal static class Core {

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text;
 using Microsoft.Win32;
 
