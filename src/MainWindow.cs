@@ -60,18 +60,18 @@ namespace RiftConduit
             bottomTable.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             bottomTable.ColumnStyles[0] = new ColumnStyle(SizeType.Percent, 100);
             bottomTable.ColumnStyles[1] = new ColumnStyle(SizeType.Absolute, 170);
-            Button admin = account, shut = exit; admin.Dock = shut.Dock = DockStyle.Fill;
-            ((BrandButton)admin).WrapText = true; admin.TabIndex = 0;
-            shut.TabIndex = 1; shut.Margin = new Padding(0, 3, 0, 3);
-            bottomTable.Controls.Add(admin,0,0); bottomTable.Controls.Add(shut,1,0); bottom.Controls.Add(bottomTable); table.Controls.Add(bottom,0,6);
+            account.Dock = exit.Dock = DockStyle.Fill;
+            ((BrandButton)account).WrapText = true; account.TabIndex = 0;
+            exit.TabIndex = 1; exit.Margin = new Padding(0, 3, 0, 3);
+            bottomTable.Controls.Add(account,0,0); bottomTable.Controls.Add(exit,1,0); bottom.Controls.Add(bottomTable); table.Controls.Add(bottom,0,6);
 
             var footer = Theme.Table(2); footer.BackColor = Theme.Background; footer.RowCount = 1;
             footer.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             footer.ColumnStyles[0] = new ColumnStyle(SizeType.Percent, 100);
             footer.ColumnStyles[1] = new ColumnStyle(SizeType.Absolute, 110);
-            Label left = Theme.Label("Windows file permissions apply") as Label;
+            Label left = Theme.Label("Windows file permissions apply");
             left.Font = new Font("Segoe UI", 8.5f); left.ForeColor = Theme.Muted; left.BackColor = Theme.Background;
-            Label right = Theme.Label("v2.1.0  |  x64") as Label;
+            Label right = Theme.Label("v2.1.0  |  x64");
             right.TextAlign = ContentAlignment.MiddleRight; right.Font = left.Font; right.ForeColor = Theme.Muted; right.BackColor = Theme.Background;
             footer.Controls.Add(left, 0, 0); footer.Controls.Add(right, 1, 0);
             table.Controls.Add(footer, 0, 7);
