@@ -166,7 +166,7 @@ namespace RiftConduit
                     WindowsSupport.VerifyManagedService();
                     // Refuses to run while saved state shows an unfinished phase or the service is
                     // not stopped.
-                    if (state.Phase != 0 || state.Installing || WindowsSupport.Status(Core.ServiceName).CurrentState != 0x00000001)
+                    if (state.Phase != 0 || state.Installing || WindowsSupport.Status(Core.ServiceName).CurrentState != WindowsSupport.ServiceStopped)
                         throw new InvalidOperationException("Use Turn Off in RiftConduit to finish recovery before running Setup again.");
                 }
                 return ExecutePrerequisiteInstall(alreadyPresent, delegate() {

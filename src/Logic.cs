@@ -118,10 +118,10 @@ internal static class Engine {
         IPAddress ip=Core.ParseAddress(input);string primary=ip.ToString();WindowsSupport.EnsureDataDir();OpenSshRestart.FinishPending(report);OfflineOpenSSH.VerifyInstalled();
         // Refuses to start unless the record shows phase 0, the managed service is stopped, and
         // nothing else listens on TCP 22.
-        var previous=WindowsSupport.LoadState();WindowsSupport.VerifyManagedService();WindowsSupport.RejectDomainController();if(previous.Phase!=0||WindowsSupport.Status(Core.ServiceName).CurrentState!=0x00000001)throw new InvalidOperationException("Use Turn Off first to finish the previous session or recover interrupted setup.");if(WindowsSupport.ListenerPids().Count!=0)throw new InvalidOperationException("TCP port 22 is already in use. The existing listener was not changed.");
+        var previous=WindowsSupport.LoadState();WindowsSupport.VerifyManagedService();WindowsSupport.RejectDomainController();if(previous.Phase!=0||WindowsSupport.Status(Core.ServiceName).CurrentState!=WindowsSupport.ServiceStopped)throw new InvalidOperationException("Use Turn Off first to finish the previous session or recover interrupted setup.");if(WindowsSupport.ListenerPids().Count!=0)throw new InvalidOperationException("TCP port 22 is already in use. The existing listener was not changed.");
         // A separate sshd service that is running or set to automatic start would contend for port
         // 22.
-        if(WindowsSupport.ServiceExists("sshd"))if(WindowsSupport.Status("sshd").CurrentState!=0x00000001||WindowsSupport.StartType("sshd")==0x00000002)throw new InvalidOperationException("A pre-existing OpenSSH service is running or starts automatically. Resolve that service before continuing.");
+        if(WindowsSupport.ServiceExists("sshd"))if(WindowsSupport.Status("sshd").CurrentState!=WindowsSupport.ServiceStopped||WindowsSupport.StartType("sshd")==WindowsSupport.ServiceAutoStart)throw new InvalidOperationException("A pre-existing OpenSSH service is running or starts automatically. Resolve that service before continuing.");
         Firewall.Check();
         // Phase 1 is saved before any change is made, so an interruption from here on shows up as
         // needing recovery.
@@ -165,7 +165,7 @@ internal static class Engine {
         say("Removing only this app's inbound TCP 22 rules...");
         try{Firewall.RemoveAllows(say);}catch(Exception error){failures.Add("Remove app rules: "+error.Message);}
         bool serviceStopped=false;
-        try{WindowsSupport.StopManaged(report);Installer.StopNewDefault(state);if(WindowsSupport.Status(Core.ServiceName).CurrentState!=0x00000001)throw new IOException("The managed SFTP service is not stopped.");serviceStopped=true;}
+        try{WindowsSupport.StopManaged(report);Installer.StopNewDefault(state);if(WindowsSupport.Status(Core.ServiceName).CurrentState!=WindowsSupport.ServiceStopped)throw new IOException("The managed SFTP service is not stopped.");serviceStopped=true;}
         catch(Exception error){failures.Add("Stop managed SFTP: "+error.Message);}
         // Installer rules and older filters are removed only once the service is confirmed
         // stopped; otherwise the record is kept for a later retry.
@@ -183,7 +183,7 @@ internal static class Engine {
         say("Other firewall rules are unchanged. Installed software, host keys and accounts remain.");
     }
     internal static AppStatus GetStatus() {
-        State state=WindowsSupport.LoadState();var service=WindowsSupport.Status(Core.ServiceName);AppStatus info=new AppStatus{State=state,Running=service.CurrentState==0x00000004,Recovery=state.Phase==1||state.Phase==3||(state.Legacy&&state.Phase!=0)};
+        State state=WindowsSupport.LoadState();var service=WindowsSupport.Status(Core.ServiceName);AppStatus info=new AppStatus{State=state,Running=service.CurrentState==WindowsSupport.ServiceRunning,Recovery=state.Phase==1||state.Phase==3||(state.Legacy&&state.Phase!=0)};
         // A running service counts as healthy only in phase 2 with a current-format record, at
         // least one listener, every listener belonging to the service, and the app's allow rules
         // verified.

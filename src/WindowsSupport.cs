@@ -62,8 +62,8 @@ namespace RiftConduit
         internal static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CynoVan", "RiftConduit");
         private static readonly object LogLock = new object();
 
-        private const uint ServiceStopped = 0x00000001, ServiceRunning = 0x00000004, ServiceStopPending = 0x00000003;
-        private const uint ServiceAutoStart = 0x00000002, ServiceDemandStart = 0x00000003;
+        internal const uint ServiceStopped = 0x00000001, ServiceRunning = 0x00000004, ServiceStopPending = 0x00000003;
+        internal const uint ServiceAutoStart = 0x00000002, ServiceDemandStart = 0x00000003;
         private const uint ScManagerConnect = 0x0001, ScManagerCreateService = 0x0002;
         private const uint ServiceQueryConfig = 0x0001, ServiceChangeConfig = 0x0002, ServiceQueryStatus = 0x0004, ServiceDelete = 0x00010000;
         private const uint ServiceAllAccess = 0x000F01FF, ServiceNoChange = 0xFFFFFFFF;
