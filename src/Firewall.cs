@@ -202,7 +202,7 @@ namespace RiftConduit
             AddAllow(rules, PrimaryRule, primary, createRule);
             if (tailscale)
             {
-                AddAllow(rules, TailRule, "100.64.0.0/10", createRule);
+                AddAllow(rules, TailRule, Core.TailscaleRange, createRule);
             }
         }
 
@@ -228,7 +228,7 @@ namespace RiftConduit
                 if (!IsOwnName(name)) return;
                 RuleView rule = Read(item);
                 uint remoteLow, remoteHigh, expectedLow, expectedHigh;
-                string expected = name == PrimaryRule ? primary : "100.64.0.0/10";
+                string expected = name == PrimaryRule ? primary : Core.TailscaleRange;
                 if (!IsOwned(rule) || !rule.Enabled || (rule.Profiles & 7) != 7 ||
                     !TryRange(rule.Remote, out remoteLow, out remoteHigh) ||
                     !TryRange(expected, out expectedLow, out expectedHigh) ||

@@ -134,7 +134,7 @@ internal static class Engine {
             // A rejected configuration keeps its full output in configuration-error.log; only the
             // first 2000 characters appear in the error message.
             step="Validate SFTP configuration";WindowsSupport.Say(report,"Validating SFTP configuration...");ProcessResult test=WindowsSupport.Run(WindowsSupport.SystemFile(@"OpenSSH\sshd.exe"),new[]{"-t","-f",config},30000,null);if(test.Code!=0){WindowsSupport.WriteText(Path.Combine(WindowsSupport.DataDir,"configuration-error.log"),test.Output);throw new IOException("OpenSSH rejected the configuration (exit "+test.Code+").\r\n"+test.Output.Substring(0,Math.Min(test.Output.Length,2000))+"\r\nSee configuration-error.log.");}
-            step="Create IPv4 firewall rules";Firewall.Check();Firewall.AddAllows(primary,tailscale);WindowsSupport.Say(report,"App rule allows primary IPv4: "+primary);if(tailscale)WindowsSupport.Say(report,"App rule allows Tailscale IPv4 range: 100.64.0.0/10");
+            step="Create IPv4 firewall rules";Firewall.Check();Firewall.AddAllows(primary,tailscale);WindowsSupport.Say(report,"App rule allows primary IPv4: "+primary);if(tailscale)WindowsSupport.Say(report,"App rule allows Tailscale IPv4 range: "+Core.TailscaleRange);
             step="Start license protection";LicenseGuard.EnsureReady();
             // Access is checked again just before the service starts, because the license guard
             // was started in the previous step.
