@@ -86,7 +86,7 @@ namespace RiftConduit
             // Legacy names count as owned only together with the legacy group, and current names
             // only together with the current group.
             bool name = (IsOwnName(rule.Name) && rule.Group == Group) ||
-                (IsLegacyName(rule.Name) && rule.Group == "ZENRITROSecureDrive");
+                (IsLegacyName(rule.Name) && rule.Group == LegacyCleanup.Group);
             return name &&
                 rule.Protocol == 6 && rule.Ports == "22" && rule.Direction == 1 && rule.Action == 1;
         }
