@@ -85,9 +85,9 @@ namespace RiftConduit
         {
             // Legacy names count as owned only together with the legacy group, and current names
             // only together with the current group.
-            bool name = (IsOwnName(rule.Name) && rule.Group == Group) ||
+            bool ownedName = (IsOwnName(rule.Name) && rule.Group == Group) ||
                 (IsLegacyName(rule.Name) && rule.Group == LegacyCleanup.Group);
-            return name &&
+            return ownedName &&
                 rule.Protocol == 6 && rule.Ports == "22" && rule.Direction == 1 && rule.Action == 1;
         }
 
