@@ -184,7 +184,7 @@ namespace RiftConduit
             progress.Busy = true;
             status.Text = turnOn ? "Turning on - please wait..." : "Turning off - stopping SFTP...";
             bool completed = false;
-            try { Action work = delegate { if (turnOn) Engine.TurnOn(primary, includeTail, Append); else Engine.TurnOff(Append); }; await Task.Run(work); completed = true; }
+            try { await Task.Run(delegate { if (turnOn) Engine.TurnOn(primary, includeTail, Append); else Engine.TurnOff(Append); }); completed = true; }
             catch (Exception error) { WindowsSupport.Log("Operation error: " + error.ToString()); Append(error.Message); Theme.Error(this, error); }
             finally { busy = false; progress.Busy = false; RefreshStatus(true); }
 
