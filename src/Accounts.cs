@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -53,11 +52,6 @@ namespace RiftConduit
         [DllImport("netapi32.dll")]
         private static extern int NetApiBufferFree(IntPtr buffer);
 
-        private static Win32Exception Failure(int error, string step)
-        {
-            return new Win32Exception(error, step + ": " + new Win32Exception(error).Message);
-        }
-
         /// <summary>
         /// The localized name of BUILTIN\Administrators, found by its SID.
         /// </summary>
@@ -72,7 +66,7 @@ namespace RiftConduit
             LocalGroupInfo1 group = new LocalGroupInfo1 { Name = Identity.GroupName, Comment = Core.GroupComment };
             int field, error = NetLocalGroupAdd(null, 1, ref group, out field);
             if (error != 0 && error != ErrorAliasExists && error != GroupExists)
-                throw Failure(error, "Create the local group " + Identity.GroupName);
+                throw Native.Failure(error, "Create the local group " + Identity.GroupName);
         }
 
         /// <summary>
@@ -86,7 +80,7 @@ namespace RiftConduit
             if (error == ErrorNoSuchAlias || error == GroupNotFound) return null;
             try
             {
-                if (error != 0) throw Failure(error, "Read the members of " + group);
+                if (error != 0) throw Native.Failure(error, "Read the members of " + group);
                 var users = new Dictionary<SecurityIdentifier, string>();
                 string prefix = Environment.MachineName + "\\";
                 for (int i = 0; i < read; i++)
@@ -151,7 +145,7 @@ namespace RiftConduit
         {
             MemberInfo3 member = new MemberInfo3 { DomainAndName = Environment.MachineName + "\\" + name };
             int error = NetLocalGroupAddMembers(null, group, 3, ref member, 1);
-            if (error != 0) throw Failure(error, "Add " + name + " to " + group);
+            if (error != 0) throw Native.Failure(error, "Add " + name + " to " + group);
         }
 
         /// <summary>
@@ -168,14 +162,14 @@ namespace RiftConduit
             int error = NetUserGetInfo(null, name, 0, out existing);
             if (existing != IntPtr.Zero) NetApiBufferFree(existing);
             if (error == 0) throw new InvalidOperationException("An account named " + name + " already exists. Choose another name.");
-            if (error != UserNotFound) throw Failure(error, "Check the account name " + name);
+            if (error != UserNotFound) throw Native.Failure(error, "Check the account name " + name);
             EnsureGroup();
             WindowsSupport.Say(report, "Creating the local account " + name + "...");
             // UF_SCRIPT | UF_NORMAL_ACCOUNT | UF_DONT_EXPIRE_PASSWD; USER_PRIV_USER is 1.
             UserInfo1 user = new UserInfo1 { Name = name, Password = password, Privilege = 1, Comment = "SFTP administrator created by CynoVan RiftConduit", Flags = 0x0001 | 0x0200 | 0x10000 };
             int field;
             error = NetUserAdd(null, 1, ref user, out field);
-            if (error != 0) throw Failure(error, "Create the account " + name);
+            if (error != 0) throw Native.Failure(error, "Create the account " + name);
             AddMember(AdministratorsGroup(), name);
             WindowsSupport.Say(report, "Added " + name + " to Administrators.");
             AddMember(Identity.GroupName, name);

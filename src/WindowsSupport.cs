@@ -37,9 +37,12 @@ namespace RiftConduit
 
         internal static void Check(bool ok, string step)
         {
-            if (ok) return;
-            int error = Marshal.GetLastWin32Error();
-            throw new Win32Exception(error, step + " failed: " + new Win32Exception(error).Message);
+            if (!ok) throw Failure(Marshal.GetLastWin32Error(), step + " failed");
+        }
+
+        internal static Win32Exception Failure(int error, string step)
+        {
+            return new Win32Exception(error, step + ": " + new Win32Exception(error).Message);
         }
     }
 
@@ -247,8 +250,7 @@ namespace RiftConduit
 
         private static Win32Exception ServiceError(string step)
         {
-            int error = Marshal.GetLastWin32Error();
-            return new Win32Exception(error, step + ": " + new Win32Exception(error).Message);
+            return Native.Failure(Marshal.GetLastWin32Error(), step);
         }
 
         private static IntPtr Manager(uint access)
@@ -445,7 +447,7 @@ namespace RiftConduit
                         table = Marshal.AllocHGlobal(size);
                         error = GetExtendedTcpTable(table, ref size, false, layout[0], 5, 0);
                     }
-                    if (error != 0) throw new Win32Exception((int)error, "Read the TCP connection table: " + new Win32Exception((int)error).Message);
+                    if (error != 0) throw Native.Failure((int)error, "Read the TCP connection table");
                     int count = Marshal.ReadInt32(table);
                     for (int i = 0; i < count; i++)
                     {
