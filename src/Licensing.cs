@@ -5,7 +5,6 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.Security.AccessControl;
 using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
@@ -255,13 +254,9 @@ namespace RiftConduit
 
             private static OperationLock Take(int milliseconds)
             {
-                // Secured like the single-instance mutex: Administrators and SYSTEM only.
-                MutexSecurity security = new MutexSecurity();
-                security.SetAccessRuleProtection(true, false);
-                foreach (System.Security.Principal.SecurityIdentifier sid in new[] { WindowsSupport.AdminSid, WindowsSupport.SystemSid })
-                    security.AddAccessRule(new MutexAccessRule(sid, MutexRights.FullControl, AccessControlType.Allow));
                 bool created, taken;
-                Mutex mutex = new Mutex(false, "Global\\ZENRITROSecureDrive-Operation-1", out created, security);
+                // Secured like the single-instance mutex: Administrators and SYSTEM only.
+                Mutex mutex = new Mutex(false, "Global\\ZENRITROSecureDrive-Operation-1", out created, WindowsSupport.PrivateMutexSecurity());
                 // An abandoned mutex passes ownership to this call.
                 try { taken = mutex.WaitOne(milliseconds); } catch (AbandonedMutexException) { taken = true; }
                 if (taken) return new OperationLock(mutex);

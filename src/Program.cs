@@ -34,12 +34,7 @@ namespace RiftConduit
                     RiftConduit.LicenseGuard.TryRunService(args);
                     return 0;
                 }
-                System.Security.AccessControl.MutexSecurity mutexSecurity = new System.Security.AccessControl.MutexSecurity();
-                // Protected and without inherited rules, so only the rules added below
-                // (Administrators and SYSTEM, full control) apply.
-                mutexSecurity.SetAccessRuleProtection(true, false);
-                foreach (System.Security.Principal.SecurityIdentifier sid in new[] { WindowsSupport.AdminSid, WindowsSupport.SystemSid })
-                    mutexSecurity.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(sid, System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                System.Security.AccessControl.MutexSecurity mutexSecurity = WindowsSupport.PrivateMutexSecurity();
                 bool created, singleInstance;
                 // The name is in the Global namespace, so one instance is enforced across all
                 // sessions, not just the current one. The ACL is applied only if this call creates

@@ -103,6 +103,19 @@ namespace RiftConduit
             return security;
         }
 
+        /// <summary>
+        /// Protected and without inherited rules, so only full control for Administrators and
+        /// SYSTEM applies.
+        /// </summary>
+        internal static MutexSecurity PrivateMutexSecurity()
+        {
+            MutexSecurity security = new MutexSecurity();
+            security.SetAccessRuleProtection(true, false);
+            foreach (SecurityIdentifier sid in new[] { AdminSid, SystemSid })
+                security.AddAccessRule(new MutexAccessRule(sid, MutexRights.FullControl, AccessControlType.Allow));
+            return security;
+        }
+
         internal static void EnsureDataDir()
         {
             RejectReparse(DataDir);
