@@ -87,12 +87,17 @@ namespace RiftConduit.Tests
             return directory;
         }
 
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start(); int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            return port;
+        }
+
         [Fact]
         public void TheLicenceServerStandInRefusesActivation()
         {
-            int port;
-            TcpListener probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            int port = FreePort();
             ProcessStartInfo start = new ProcessStartInfo("python3", "\"" + Path.Combine(Repository(), "stubs", "licence_server.py") + "\" " + port)
             { UseShellExecute = false, RedirectStandardOutput = true };
             using (Process server = Process.Start(start))
@@ -115,8 +120,7 @@ namespace RiftConduit.Tests
         [Fact]
         public void AnUnreachableServerAsksForAConnection()
         {
-            TcpListener probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start(); int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            int port = FreePort();
             LicensingServerResult result = new LicensingHttpTransport("http://127.0.0.1:" + port + "/activate").Activate("CODE-1", "machine-a", "install");
             Assert.Equal(LicenseStatus.ConnectionRequired, result.Status);
         }
