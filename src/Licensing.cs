@@ -278,7 +278,7 @@ namespace RiftConduit
         {
             if (!WindowsSupport.ServiceExists(Identity.LicenseServiceName))
                 WindowsSupport.CreateService(Identity.LicenseServiceName, "CynoVan RiftConduit license protection",
-                    Core.QuoteArg(Assembly.GetExecutingAssembly().Location) + " --license-service", 0x00000002);
+                    Core.QuoteArg(Assembly.GetExecutingAssembly().Location) + " --license-service", WindowsSupport.ServiceAutoStart);
             WindowsSupport.StartService(Identity.LicenseServiceName);
         }
 
